@@ -301,6 +301,14 @@ namespace DrateMex {
             }
         }
 
+        /// <summary>
+        /// Enables the form first: Mono ignores a close request to a disabled form.
+        /// </summary>
+        new void Close () {
+            Enabled = true;
+            base.Close ();
+        }
+
         #endregion
 
         public DialogResult ShowMessage (string body, string caption, MessageBoxButtons buttons, MessageBoxIcon icon,
@@ -366,6 +374,7 @@ namespace DrateMex {
             Load += new EventHandler (ProxyServerForm_Load);
             Activated += new EventHandler (Activate);
             GotFocus += new EventHandler (Activate);
+            Shown += new EventHandler (Activate);
             Closing += new CancelEventHandler (ProxyServerForm_Closing);
             ResumeLayout (false);
         }

@@ -1,0 +1,25 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace DrateMex.Tests
+{
+    public class ProcessHandlerTests
+    {
+        [Fact]
+        public void FindsAProcessByItsExeName()
+        {
+            using (Process process = Process.Start("perl", "-e \"sleep 30\" /tmp/Lookup.exe"))
+            {
+                try
+                {
+                    Assert.Contains(process.Id, ProcessHandler.GetProcessByNames("Lookup.exe"));
+                    Assert.Empty(ProcessHandler.GetProcessByNames("NoSuchProcess.exe"));
+                }
+                finally
+                {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
