@@ -10,4 +10,4 @@ if [ -n "$missing" ]; then
 fi
 dotnet build DrateMex.sln
 # The tests lay out /Windows as the device's \Windows folder, as run.sh does.
-MONO_IOMAP=all PATH=/Windows:$PATH DEVICE_DIR=$PWD/bin/device xvfb-run -a dotnet test DrateMex.sln --no-build
+MONO_IOMAP=all PATH=/Windows:$PATH xvfb-run -a dotnet test DrateMex.sln --no-build

@@ -6,7 +6,7 @@
 here=$(cd "$(dirname "$0")" && pwd)
 export DEVICE_DIR=${DEVICE_DIR:-$PWD/device} MONO_IOMAP=all PATH=/Windows:$PATH
 mkdir -p "$DEVICE_DIR" /Windows/java
-if [ "$JBLEND" = none ]; then rm -f /Windows/jblend.exe; else install -m 755 "$here/bin/jblend.exe" /Windows/; fi
+if [ "$JBLEND" = none ]; then rm -f /Windows/jblend.exe; else install -m 755 "$here/bin/jblend/jblend.exe" /Windows/; fi
 # With no display, a virtual one (Xvfb :77) is started once and stays for the programs started later.
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:77

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Threading;
 using Xunit;
 
 namespace DrateMex.Tests
@@ -12,6 +13,7 @@ namespace DrateMex.Tests
             {
                 try
                 {
+                    Thread.Sleep(500);
                     Assert.Contains(process.Id, ProcessHandler.GetProcessByNames("Lookup.exe"));
                     Assert.Empty(ProcessHandler.GetProcessByNames("NoSuchProcess.exe"));
                 }
