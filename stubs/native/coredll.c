@@ -58,9 +58,6 @@ void *SetPowerRequirement(const char *device, int devicePowerState, unsigned dev
 {
     char *handle;
 
-    (void)deviceFlags;
-    (void)systemState;
-    (void)stateFlags;
     if (!device || !(handle = strdup(device)))
         return NULL;
     append_line("power.txt", "%s D%d", device, devicePowerState);
@@ -69,8 +66,6 @@ void *SetPowerRequirement(const char *device, int devicePowerState, unsigned dev
 
 int ReleasePowerRequirement(void *handle)
 {
-    if (!handle)
-        return 0;
     append_line("power.txt", "%s released", (const char *)handle);
     free(handle);
     return 0;
@@ -82,10 +77,6 @@ void SystemIdleTimerReset(void)
 
 void keybd_event(unsigned char bVk, unsigned char bScan, int dwFlags, int dwExtraInfo)
 {
-    (void)bVk;
-    (void)bScan;
-    (void)dwFlags;
-    (void)dwExtraInfo;
 }
 
 /* data is a whole WAV file in memory: "RIFF", then its size less 8 as a little-endian uint32. */
@@ -95,8 +86,6 @@ int PlaySound(const unsigned char *data, void *hmod, int flags)
     size_t size, done = 0;
     int fd = -1, n;
 
-    (void)hmod;
-    (void)flags;
     if (!data)
         return append_line("sound/log.txt", "stop") == 0;
     if (memcmp(data, "RIFF", 4) != 0)
@@ -130,7 +119,6 @@ int PlaySound(const unsigned char *data, void *hmod, int flags)
 
 int waveOutSetVolume(void *hwo, unsigned volume)
 {
-    (void)hwo;
     wave_volume = volume;
     append_line("sound/log.txt", "volume %u", volume);
     return 0;
@@ -138,9 +126,6 @@ int waveOutSetVolume(void *hwo, unsigned volume)
 
 int waveOutGetVolume(void *hwo, unsigned *volume)
 {
-    (void)hwo;
-    if (!volume)
-        return 11;   /* MMSYSERR_INVALPARAM */
     *volume = wave_volume;
     return 0;
 }

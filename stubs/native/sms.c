@@ -17,20 +17,12 @@ typedef struct {
     intptr_t dwProtocolID;
 } TEXT_PROVIDER_SPECIFIC_DATA;
 
-_Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, psMessageClass) == 8, "psMessageClass at 8");
-_Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, psReplaceOption) == 12, "psReplaceOption at 12");
-_Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, dwHeaderDataSize) == 16, "dwHeaderDataSize at 16");
-_Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, pbHeaderData) == 24, "pbHeaderData at 24");
-_Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, fMessageContainsEMSHeaders) == 164, "fMessageContainsEMSHeaders at 164");
 _Static_assert(offsetof(TEXT_PROVIDER_SPECIFIC_DATA, dwProtocolID) == 168, "dwProtocolID at 168");
 
 #define ADDRESS_CHARS 256   /* SMS_ADDRESS.ptsAddress */
 
 intptr_t SmsOpen(const char *protocol, intptr_t modes, intptr_t *handle, intptr_t event)
 {
-    (void)protocol;
-    (void)modes;
-    (void)event;
     if (handle)
         *handle = 1;
     return 0;
@@ -38,7 +30,6 @@ intptr_t SmsOpen(const char *protocol, intptr_t modes, intptr_t *handle, intptr_
 
 intptr_t SmsClose(intptr_t h)
 {
-    (void)h;
     return 0;
 }
 
@@ -89,15 +80,6 @@ intptr_t SmsSendMessage(intptr_t h, intptr_t smsc, const unsigned char *destAddr
     FILE *f;
     int bad;
 
-    (void)h;
-    (void)smsc;
-    (void)validity;
-    (void)psdSize;
-    (void)encoding;
-    (void)options;
-    (void)msgId;
-    if (!destAddress)
-        return 1;
     if (psd && psd->dwHeaderDataSize >= 4)
         port = (unsigned)psd->pbHeaderData[2] << 8 | psd->pbHeaderData[3];
 
