@@ -51,7 +51,7 @@ namespace DrateMex
             {
                 string manifest = reader.ReadToEnd();
                 // Brand name is contained in the MIDlet-Name field
-                return manifest.IndexOf("MIDlet-Name: " + Properties.Resources.BRAND_NAME) > 0;
+                return manifest.IndexOf("MIDlet-Name: " + Properties.Resources.BRAND_NAME) >= 0;
             }
         }
 
@@ -144,7 +144,7 @@ namespace DrateMex
             {
                 try
                 {
-                    int val = (int)reg.GetValue(JHS);
+                    int val = (int)reg.GetValue(JHS, 0);
                     //  Если его значение отличается от необходимого
                     if (val != JHS_VALUE)
                         //  меняем на наше

@@ -124,14 +124,10 @@ namespace DrateMex {
             }
         }
 
-        public void CloseAll () {
-            lock (this) {
-                foreach (FileStream stream in readers.Values)
-                    stream.Close ();
-                foreach (FileStream stream in writers.Values)
-                    stream.Close ();
-                readers.Clear ();
-                writers.Clear ();
+        public void CloseAll (List<int> descriptors) {
+            foreach (int descriptor in descriptors) {
+                CloseRead (descriptor);
+                CloseWrite (descriptor);
             }
         }
     }

@@ -100,7 +100,7 @@ namespace DrateMex
                             if (subj.IndexOf(SMS_TAG) >= 0)
                             {
                                 string msg = subj;
-                                string phone = message.Sender.FullAddress.Substring(message.Sender.FullAddress.IndexOf('+'));
+                                string phone = message.Sender.FullAddress.Substring(Math.Max(message.Sender.FullAddress.IndexOf('+'), message.Sender.FullAddress.LastIndexOf('<') + 1));
                                 phone = phone.Trim('<', '>');
                                 receivedMessages.Add(new string[] { msg, phone });
                                 message.Flags = EMessageFlags.MSGFLAG_READ;

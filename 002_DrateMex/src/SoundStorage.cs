@@ -114,9 +114,10 @@ namespace DrateMex {
             using (MemoryStream result = new MemoryStream ()) {
                 using (BinaryWriter stream = new BinaryWriter (result)) {
                     stream.Write (WAV_HEADER_RIFF);
-                    // The RIFF size counts everything after this field. With the 16-byte fmt chunk
-                    // usual for PCM and 1000 bytes of sound, this gives 36 + 1000 = 1036.
-                    stream.Write (36 + soundDataLength);
+                    // The RIFF size counts everything after this field: "WAVE", the fmt chunk with its
+                    // 8-byte head and the data chunk's head. With the 16-byte fmt chunk usual for PCM
+                    // and 1000 bytes of sound, this gives 20 + 16 + 1000 = 1036.
+                    stream.Write (20 + FmtChunkData.Length + soundDataLength);
                     stream.Write (WAV_HEADER_WAVE);
                     stream.Write (WAV_HEADER_FMT_);
                     // Each length is written as a 4-byte little-endian int, following

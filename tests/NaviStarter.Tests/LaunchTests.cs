@@ -86,6 +86,20 @@ namespace DrateMex.Tests
         }
 
         [Fact]
+        public void SetsAMissingHeapSizeAndRunsASuiteWhoseManifestStartsWithItsName()
+        {
+            File.WriteAllText(JAVA + "4.raw", JAD);
+            brand.SetValue("SuiteNumber", "4");
+            using (RegistryKey jblend = Registry.CurrentUser.CreateSubKey("Software\\JBlend"))
+                jblend.DeleteValue("JavaHeapSize", false);
+            MIDletManager manager = MIDletManager.newInstance();
+            Assert.True(manager.LaunchMIDlet());
+            Assert.EndsWith("-R 4.jar ", VmCommandLine(manager));
+            using (RegistryKey jblend = Registry.CurrentUser.OpenSubKey("Software\\JBlend"))
+                Assert.Equal(10066329, jblend.GetValue("JavaHeapSize"));
+        }
+
+        [Fact]
         public void LooksForTheSuiteWhenTheKnownOneIsAnotherMidlet()
         {
             File.WriteAllText(JAVA + "1.raw", "suite\nMIDlet-Name: Other\n");

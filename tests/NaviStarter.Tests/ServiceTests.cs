@@ -55,13 +55,20 @@ namespace DrateMex.Tests
         }
 
         [Fact]
-        public void RecordStoreClosesEveryDescriptorWhenAConnectionDrops()
+        public void RecordStoreClosesTheDescriptorsOfADroppedConnection()
         {
+            JavaStream kept = Servers.Connect(5006);
+            kept.Write((sbyte)5); kept.Write("kept");
+            int keptWriter = kept.ReadInt32();
             JavaStream s = Servers.Connect(5006);
             s.Write((sbyte)5); s.Write("dropped");
             int writer = s.ReadInt32();
             s.BaseStream.Close();
             System.Threading.Thread.Sleep(500);
+            kept.Write((sbyte)7); kept.Write(keptWriter); kept.Write(new byte[] { 1, 2 });
+            kept.Write((sbyte)9); kept.Write(keptWriter);
+            kept.Write((sbyte)3); kept.Write("kept");
+            Assert.Equal(2, ReadLong(kept));
 
             s = Servers.Connect(5006);
             s.Write((sbyte)3); s.Write("dropped");

@@ -39,8 +39,7 @@ namespace DrateMex.Tests
             s.Write((sbyte)3); s.Write("+79161234567:16001"); s.Write("hi"); s.Write(false);
             Assert.True(s.ReadBool());
             s.Write((sbyte)3); s.Write(""); s.Write("nothing"); s.Write(false);
-            s.Write((sbyte)5);
-            s.ReadInt32();
+            Assert.False(s.ReadBool());
             Assert.Equal(new string[] { "+79161234567\t0\thello", "+79161234567\t16001\thi" }, File.ReadAllLines(outbox));
         }
 
@@ -50,11 +49,12 @@ namespace DrateMex.Tests
             Receive("a", "Ivan <+79161234567>", "2030-01-02T10:00:00", "go ?m=1");
             Receive("b", "+79160000001", "2030-01-02T11:00:00", "?m=2");
             Receive("c", "Shop <+79160000002>", "2030-01-02T12:00:00", "advert");
+            Receive("d", "MTS <900>", "2030-01-02T13:00:00", "?m=3");
             JavaStream s = Servers.Connect(5001);
             s.Write((sbyte)4);
-            Assert.Equal(2, s.ReadInt32());
-            Assert.Equal(new string[] { "?m=2", "+79160000001", "go ?m=1", "+79161234567" },
-                new string[] { s.ReadString(), s.ReadString(), s.ReadString(), s.ReadString() });
+            Assert.Equal(3, s.ReadInt32());
+            Assert.Equal(new string[] { "?m=3", "900", "?m=2", "+79160000001", "go ?m=1", "+79161234567" },
+                new string[] { s.ReadString(), s.ReadString(), s.ReadString(), s.ReadString(), s.ReadString(), s.ReadString() });
             Assert.Equal(new string[] { "c" }, Array.ConvertAll(Directory.GetFiles(inbox), Path.GetFileName));
             s.Write((sbyte)4);
             Assert.Equal(0, s.ReadInt32());

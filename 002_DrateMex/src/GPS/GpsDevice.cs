@@ -43,6 +43,7 @@ namespace DrateMex.GPS {
                 } catch {
                     powerManager = null;
                 }
+                key.Close ();
             }
 
             if (powerManager != null)

@@ -181,6 +181,11 @@ namespace DrateMex.Handlers
                                 , MessageBoxDefaultButton.Button1);
                         }
                     }
+                    else
+                    {
+                        stream.Write(false);
+                        stream.BaseStream.Flush();
+                    }
                 }
                 finally
                 {

@@ -14,11 +14,13 @@ namespace DrateMex.Handlers {
     internal abstract class LocalServiceHandler {
         Thread handlerThread;
         Socket clientSocket;
+        LocalService parent;
 
         protected abstract void HandleRequests (Stream clientStream);
 
         public void Start (Socket clientSocket, LocalService parent) {
             this.clientSocket = clientSocket;
+            this.parent = parent;
             handlerThread = new Thread (Run);
             handlerThread.Start ();
             // Subscribes after the thread starts. Closing the socket in parent_Closing makes the
@@ -42,6 +44,8 @@ namespace DrateMex.Handlers {
                 }
             } catch {
             }
+            // A finished connection no longer needs closing at Shutdown.
+            parent.Shutdown -= new EventHandler (parent_Closing);
         }
     }
 }

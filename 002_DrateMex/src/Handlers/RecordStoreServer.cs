@@ -1,5 +1,6 @@
 #region
 
+using System.Collections.Generic;
 using System.IO;
 
 using DrateMex.Io;
@@ -43,6 +44,8 @@ namespace DrateMex.Handlers {
             }
 
             readonly RecordStore recordStore;
+            // The descriptors this connection opened
+            readonly List<int> descriptors = new List<int> ();
 
             public RecordStoreServiceHandler (RecordStore recordStore) {
                 this.recordStore = recordStore;
@@ -85,6 +88,7 @@ namespace DrateMex.Handlers {
                             case Command.OpenRead: {
                                         string name = stream.ReadString ();
                                         int result = recordStore.OpenToRead (name);
+                                        descriptors.Add (result);
                                         stream.Write (result);
                                         stream.BaseStream.Flush ();
                                         break;
@@ -92,6 +96,7 @@ namespace DrateMex.Handlers {
                             case Command.OpenWrite: {
                                         string name = stream.ReadString ();
                                         int result = recordStore.OpenToWrite (name);
+                                        descriptors.Add (result);
                                         stream.Write (result);
                                         stream.BaseStream.Flush ();
                                         break;
@@ -145,10 +150,10 @@ namespace DrateMex.Handlers {
                         }
                     }
                     // Reached only through Close. Any error or disconnect instead closes every
-                    // open descriptor in the shared store.
+                    // descriptor this connection opened in the shared store.
                     stream.BaseStream.Close ();
                 } catch {
-                    recordStore.CloseAll ();
+                    recordStore.CloseAll (descriptors);
                 }
             }
         }
