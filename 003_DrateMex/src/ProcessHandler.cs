@@ -62,11 +62,11 @@ namespace DrateMex
         {
             List<int> processIDs = new List<int>();
             
-            // The heap flag keeps the snapshot to process entries; a zero handle means no
-            // snapshot, and an empty array is returned.
+            // The heap flag keeps the snapshot to process entries; a zero or invalid (-1) handle
+            // means no snapshot, and an empty array is returned.
             IntPtr handle = CreateToolhelp32Snapshot((uint)(TH32CS_SNAPPROCESS | TH32CS_SNAPNOHEAPS), 0);
 
-            if (handle != IntPtr.Zero)
+            if (handle != IntPtr.Zero && handle != new IntPtr(-1))
             {
                 try
                 {
