@@ -15,17 +15,23 @@ namespace DrateMex
             //завершение работы старого экземпляра оболочки
             try
             {
-                // The shared try means a failure on one instance, such as one that has already
-                // exited, abandons the remaining instances, yet the restart below still runs.
+                // A failure on one instance, such as one that has already exited, skips only that
+                // instance.
                 foreach (int nPID in ProcessHandler.GetProcessByNames(NAVISTARTER_NAME))
                 {
-                    Process naviStarter = Process.GetProcessById(nPID);
-                    // This only requests a close through the main window; it does not force
-                    // termination.
-                    naviStarter.CloseMainWindow();
-                    // Waits at most 30000 ms, 30 seconds, per instance, then proceeds even if it
-                    // is still running.
-                    naviStarter.WaitForExit(30000);
+                    try
+                    {
+                        Process naviStarter = Process.GetProcessById(nPID);
+                        // This only requests a close through the main window; it does not force
+                        // termination.
+                        naviStarter.CloseMainWindow();
+                        // Waits at most 30000 ms, 30 seconds, per instance, then proceeds even if it
+                        // is still running.
+                        naviStarter.WaitForExit(30000);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             catch
