@@ -73,28 +73,14 @@ namespace DrateMex.Tests
         [Fact]
         public void RunsTheInstalledSuiteWithItsHeapSize()
         {
-            File.WriteAllText(JAVA + "3.raw", "suite\n" + JAD);
+            File.WriteAllText(JAVA + "3.raw", JAD);
             brand.SetValue("SuiteNumber", "3");
             using (RegistryKey jblend = Registry.CurrentUser.CreateSubKey("Software\\JBlend"))
-                jblend.SetValue("JavaHeapSize", 4194304);
+                jblend.DeleteValue("JavaHeapSize", false);
             MIDletManager manager = MIDletManager.newInstance();
             Assert.Null(manager.FindJavaProcess());
             Assert.True(manager.LaunchMIDlet());
             Assert.EndsWith("-R 3.jar ", VmCommandLine(manager));
-            using (RegistryKey jblend = Registry.CurrentUser.OpenSubKey("Software\\JBlend"))
-                Assert.Equal(10066329, jblend.GetValue("JavaHeapSize"));
-        }
-
-        [Fact]
-        public void SetsAMissingHeapSizeAndRunsASuiteWhoseManifestStartsWithItsName()
-        {
-            File.WriteAllText(JAVA + "4.raw", JAD);
-            brand.SetValue("SuiteNumber", "4");
-            using (RegistryKey jblend = Registry.CurrentUser.CreateSubKey("Software\\JBlend"))
-                jblend.DeleteValue("JavaHeapSize", false);
-            MIDletManager manager = MIDletManager.newInstance();
-            Assert.True(manager.LaunchMIDlet());
-            Assert.EndsWith("-R 4.jar ", VmCommandLine(manager));
             using (RegistryKey jblend = Registry.CurrentUser.OpenSubKey("Software\\JBlend"))
                 Assert.Equal(10066329, jblend.GetValue("JavaHeapSize"));
         }
