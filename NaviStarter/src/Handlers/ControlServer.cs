@@ -111,9 +111,9 @@ namespace DrateMex.Handlers
             {
                 if (smsListener.CheckForNewSMS())
                 {
-                    List<string[]> messaes = smsListener.GetNewMessages();
-                    stream.Write(messaes.Count);
-                    foreach (string[] msg in messaes)
+                    List<string[]> messages = smsListener.GetNewMessages();
+                    stream.Write(messages.Count);
+                    foreach (string[] msg in messages)
                     {
                         stream.Write(msg[0]);
                         stream.Write(msg[1]);

@@ -62,7 +62,7 @@ namespace DrateMex.Handlers
                             float speed = Single.NaN;
                             float course = Single.NaN;
                             float altitude = Single.NaN;
-                            int satillites = -1;
+                            int satellites = -1;
 
                             if (device.GetPosition(position, (uint)timeout))
                             {
@@ -95,20 +95,20 @@ namespace DrateMex.Handlers
 
                                     if (position.IsValid(GPSPosition.Field.SatelliteCount))
                                     {
-                                        satillites = (int)position.SatelliteCount;
+                                        satellites = (int)position.SatelliteCount;
                                     }
                                 }
                             }
 
                             stream.Write((ushort)DATA_BLOCK_SIZE);
-                            stream.Write((sbyte)und);
-                            stream.Write((long)timestamp);
-                            stream.Write((double)latitude);
-                            stream.Write((double)longitude);
-                            stream.Write((float)speed);
-                            stream.Write((float)course);
-                            stream.Write((float)altitude);
-                            stream.Write((int)satillites);
+                            stream.Write(und);
+                            stream.Write(timestamp);
+                            stream.Write(latitude);
+                            stream.Write(longitude);
+                            stream.Write(speed);
+                            stream.Write(course);
+                            stream.Write(altitude);
+                            stream.Write(satellites);
                             stream.BaseStream.Flush();
                             break;
                         case Command.CloseGps:

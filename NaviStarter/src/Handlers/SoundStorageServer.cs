@@ -60,10 +60,10 @@ namespace DrateMex.Handlers
                                     for (int i = 0; i < length; i++)
                                         sounds[i] = stream.ReadBytesArray();
 
-                                    byte[] nolostart = stream.ReadBytesArray();
-                                    byte[] warningstart = stream.ReadBytesArray();
+                                    byte[] mapper = stream.ReadBytesArray();
+                                    byte[] fmt = stream.ReadBytesArray();
 
-                                    soundStorage.SetData(sounds, nolostart, warningstart);
+                                    soundStorage.SetData(sounds, mapper, fmt);
 
                                     stream.Write(true);
                                     stream.BaseStream.Flush();
@@ -74,16 +74,16 @@ namespace DrateMex.Handlers
                                 {
                                     // Send storage content for synchronization
                                     byte[][] sounds;
-                                    byte[] nolostart;
-                                    byte[] warningstart;
-                                    soundStorage.GetData(out sounds, out nolostart, out warningstart);
+                                    byte[] mapper;
+                                    byte[] fmt;
+                                    soundStorage.GetData(out sounds, out mapper, out fmt);
 
                                     stream.Write(sounds.Length);
                                     foreach (var s in sounds)
                                         stream.Write(s);
 
-                                    stream.Write(nolostart);
-                                    stream.Write(warningstart);
+                                    stream.Write(mapper);
+                                    stream.Write(fmt);
                                 }
                                 break;
 
