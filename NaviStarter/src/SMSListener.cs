@@ -99,10 +99,9 @@ namespace DrateMex
                             string subj = message.Subject;
                             if (subj.IndexOf(SMS_TAG) >= 0)
                             {
-                                string msg = subj;
                                 string phone = message.Sender.FullAddress.Substring(Math.Max(message.Sender.FullAddress.IndexOf('+'), message.Sender.FullAddress.LastIndexOf('<') + 1));
                                 phone = phone.Trim('<', '>');
-                                receivedMessages.Add(new string[] { msg, phone });
+                                receivedMessages.Add(new string[] { subj, phone });
                                 message.Flags = EMessageFlags.MSGFLAG_READ;
                                 smsFolder.DeleteMessage(message.MessageID);
                             }
