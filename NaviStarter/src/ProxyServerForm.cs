@@ -57,7 +57,7 @@ namespace DrateMex {
                 }
             }
 
-            public MessageBoxDefaultButton DefaultButtons {
+            public MessageBoxDefaultButton DefaultButton {
                 get {
                     return defaultButton;
                 }
@@ -110,7 +110,7 @@ namespace DrateMex {
         /// Once the MIDlet is running, any activation or focus hides the form again, so the splash
         /// never returns on top of the app.
         /// </summary>
-        void Activate (object sender, EventArgs e) {
+        void ProxyServerForm_Activated (object sender, EventArgs e) {
             if (started) {
                 Hide ();
                 Enabled = false;
@@ -248,7 +248,7 @@ namespace DrateMex {
         private delegate DialogResult ShowMessageDelegate (object sender, ShowMessageEventArgs e);
 
         DialogResult OnShowMessage (object sender, ShowMessageEventArgs e) {
-            return MessageBox.Show (e.Body, e.Caption, e.Buttons, e.Icon, e.DefaultButtons);
+            return MessageBox.Show (e.Body, e.Caption, e.Buttons, e.Icon, e.DefaultButton);
         }
 
         void DisableTimer () {
@@ -372,9 +372,9 @@ namespace DrateMex {
             Name = "ProxyServerForm";
             Text = "NaviStarter";
             Load += new EventHandler (ProxyServerForm_Load);
-            Activated += new EventHandler (Activate);
-            GotFocus += new EventHandler (Activate);
-            Shown += new EventHandler (Activate);
+            Activated += new EventHandler (ProxyServerForm_Activated);
+            GotFocus += new EventHandler (ProxyServerForm_Activated);
+            Shown += new EventHandler (ProxyServerForm_Activated);
             Closing += new CancelEventHandler (ProxyServerForm_Closing);
             ResumeLayout (false);
         }

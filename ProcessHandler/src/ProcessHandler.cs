@@ -44,7 +44,7 @@ namespace DrateMex
         {
             // The last ID is the last match in snapshot order, which is the most recent process
             // only as far as that order holds.
-            int[] processIDs = GetProcessByNames(processName);
+            int[] processIDs = GetProcessesByName(processName);
 
             if (processIDs.Length > 0)
                 return processIDs[processIDs.Length - 1];
@@ -58,7 +58,7 @@ namespace DrateMex
         /// </summary>
         /// <param name="processName">Process name of interest</param>
         /// <returns>IDs of all matching processes or empty array if process is not found</returns>
-        public static int[] GetProcessByNames(string processName)
+        public static int[] GetProcessesByName(string processName)
         {
             List<int> processIDs = new List<int>();
             

@@ -17,7 +17,7 @@ namespace DrateMex
             {
                 // A failure on one instance, such as one that has already exited, skips only that
                 // instance.
-                foreach (int nPID in ProcessHandler.GetProcessByNames(NAVISTARTER_NAME))
+                foreach (int nPID in ProcessHandler.GetProcessesByName(NAVISTARTER_NAME))
                 {
                     try
                     {

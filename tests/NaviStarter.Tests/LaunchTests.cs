@@ -31,7 +31,7 @@ namespace DrateMex.Tests
 
         public void Dispose()
         {
-            foreach (int id in ProcessHandler.GetProcessByNames("jblend.exe"))
+            foreach (int id in ProcessHandler.GetProcessesByName("jblend.exe"))
             {
                 Process vm = Process.GetProcessById(id);
                 vm.Kill();

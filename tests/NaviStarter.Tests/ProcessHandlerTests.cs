@@ -14,8 +14,8 @@ namespace DrateMex.Tests
                 try
                 {
                     Thread.Sleep(500);
-                    Assert.Contains(process.Id, ProcessHandler.GetProcessByNames("Lookup.exe"));
-                    Assert.Empty(ProcessHandler.GetProcessByNames("NoSuchProcess.exe"));
+                    Assert.Contains(process.Id, ProcessHandler.GetProcessesByName("Lookup.exe"));
+                    Assert.Empty(ProcessHandler.GetProcessesByName("NoSuchProcess.exe"));
                 }
                 finally
                 {
